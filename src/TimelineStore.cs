@@ -68,7 +68,7 @@ internal static class TimelineStore
     {
         // The separator is appended so a sibling whose name only starts with the directory name
         // does not count as inside. The directory itself is not inside itself either.
-        return path.StartsWith(directory.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+        return path.StartsWith(directory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     private static string DirectoryFor(string root)
