@@ -1,7 +1,7 @@
 /* Stand-in for Windows' kernel32.dll under Mono, with the one call that TimelineStore makes:
    MoveFileExW. src/mono.config maps kernel32.dll to the library built from this file. It renames
-   the file, replacing the target in one step, as the flags 9 (replace existing, write through)
-   that the caller passes ask. */
+   the file and always replaces the target in one step, as the caller's flag 1 asks; the flags are
+   not read otherwise, and write through (flag 8) adds no sync of its own. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
