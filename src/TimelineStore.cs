@@ -331,7 +331,7 @@ internal static class TimelineStore
             {
                 // Only read, parse and validation errors count as a stale or damaged cache, which
                 // is then rebuilt below. Any other exception propagates.
-                if (!(exception is IOException || exception is ArgumentException || exception is InvalidOperationException || exception is FormatException || exception is StoreException || exception is System.Text.DecoderFallbackException)) throw;
+                if (!(exception is IOException || exception is InvalidDataException || exception is ArgumentException || exception is InvalidOperationException || exception is FormatException || exception is StoreException || exception is System.Text.DecoderFallbackException)) throw;
                 decoded = null;
                 text = null;
             }

@@ -90,5 +90,9 @@ public sealed class TimelineStoreTests : IDisposable
         File.WriteAllText(cache, "{\"schema\":1");
         Prepare();
         Assert.Equal(text, File.ReadAllText(cache));
+        // A cache that parses but holds no object is rebuilt too.
+        File.WriteAllText(cache, "[]");
+        Prepare();
+        Assert.Equal(text, File.ReadAllText(cache));
     }
 }
