@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 
 /// <summary>
-/// Builds the combat timeline from a stream of packets, each a 12-byte header (length, flags, float
+/// Builds the combat timeline from a stream of packets, each a 12-byte header (length, type, float
 /// timestamp) and a payload. Shots are linked to hits by shooter and time frame, and also by gun
 /// and end point where these are known.
 /// </summary>
@@ -182,7 +182,7 @@ internal static class ReplayCombat {
 
     internal static Dictionary<string, object> Decode(byte[] body, double start, double endTime, HashSet<uint> vehicles, uint own) {
         double duration = endTime - start;
-        HashSet<uint> shooters = new HashSet<uint>();
+        HashSet<uint> witnesses = new HashSet<uint>();
         List<Shot> shots = new List<Shot>();
         Dictionary<int, Shot> active = new Dictionary<int, Shot>();
         List<Hit> directHits = new List<Hit>(), healthHits = new List<Hit>();
@@ -194,7 +194,7 @@ internal static class ReplayCombat {
         int position = 0;
         while (position < body.Length) {
             if (body.Length - position < 12) throw new ReplayTimelineException("timeline-format", "The combat packet stream is incomplete.");
-            uint n = U(body, position), flags = U(body, position + 4);
+            uint n = U(body, position), packetType = U(body, position + 4);
             double relative = F(body, position + 8) - start;
             // The length is compared as uint before the int cast, so a huge n cannot wrap into a
             // negative offset.
@@ -205,17 +205,17 @@ internal static class ReplayCombat {
             if (!Finite(relative) || relative < 0 || relative > duration + 0.1) { position = next; continue; }
             // Records the non-vehicle ids that later count as witnesses for tracer, terminal,
             // result and spotting packets.
-            if (flags == 0 && n >= 6 && BitConverter.ToUInt16(body, packet + 4) == 2 && U(body, packet) != 0 && !vehicles.Contains(U(body, packet)))
-                shooters.Add(U(body, packet));
+            if (packetType == 0 && n >= 6 && BitConverter.ToUInt16(body, packet + 4) == 2 && U(body, packet) != 0 && !vehicles.Contains(U(body, packet)))
+                witnesses.Add(U(body, packet));
             if (n >= 4 && vehicles.Contains(U(body, packet))) {
                 uint target = U(body, packet);
-                if (flags == 10 && n == 45 && U(body, packet + 4) == 0 && Vector(body, packet + 8, out double[] value))
+                if (packetType == 10 && n == 45 && U(body, packet + 4) == 0 && Vector(body, packet + 8, out double[] value))
                     positions[target] = new Position { T = relative, Point = value };
-                else if (flags == 5 && n >= 47 && U(body, packet + 6) == 0 && Vector(body, packet + 18, out value))
+                else if (packetType == 5 && n >= 47 && U(body, packet + 6) == 0 && Vector(body, packet + 18, out value))
                     positions[target] = new Position { T = relative, Point = value };
-                else if (flags == 4 && n == 4) positions.Remove(target);
+                else if (packetType == 4 && n == 4) positions.Remove(target);
             }
-            if (flags == 8 && n >= 12) {
+            if (packetType == 8 && n >= 12) {
                 uint witness = U(body, packet), subtype = U(body, packet + 4), bodyLen = U(body, packet + 8);
                 int part = packet + 12, partLen = (int)n - 12;
                 // The declared inner length must equal the bytes left in the packet. If not, the
@@ -225,19 +225,19 @@ internal static class ReplayCombat {
                     position = next;
                     continue;
                 }
-                if (shooters.Contains(witness)) {
+                if (witnesses.Contains(witness)) {
                     if (subtype == 37 && partLen == 50) {
                         uint shooter = U(body, part);
                         double max = F(body, part + 44);
-                        if (!vehicles.Contains(shooter) || body[part + 8] > 1 || !Vector(body, part + 16, out double[] start0) || !Vector(body, part + 28, out double[] direction0) || !Finite(max) || max < 0 || max > 100000) rejectedCombat++;
+                        if (!vehicles.Contains(shooter) || body[part + 8] > 1 || !Vector(body, part + 16, out double[] origin) || !Vector(body, part + 28, out double[] direction) || !Finite(max) || max < 0 || max > 100000) rejectedCombat++;
                         else {
                             if (shots.Count >= MaxShots) throw new ReplayTimelineException("timeline-limit", "This recording contains too many projectiles to display safely.");
-                            Shot shot = new Shot { Id = (shots.Count + 1).ToString(CultureInfo.InvariantCulture), Shooter = shooter, NativeId = I(body, part + 4), T = relative, Start = start0, Direction = direction0, MaxDistance = max, Ricochet = body[part + 8] != 0, Shell = body[part + 11], Gun = body[part + 49] };
+                            Shot shot = new Shot { Id = (shots.Count + 1).ToString(CultureInfo.InvariantCulture), Shooter = shooter, NativeId = I(body, part + 4), T = relative, Start = origin, Direction = direction, MaxDistance = max, Ricochet = body[part + 8] != 0, Shell = body[part + 11], Gun = body[part + 49] };
                             Shot replaced;
                             // A ricochet tracer that reuses an active native id from the same
                             // shooter closes the earlier shot where the new one starts. The new
                             // shot then takes the id's slot in active.
-                            if (shot.Ricochet && active.TryGetValue(shot.NativeId, out replaced) && replaced.Shooter == shooter && relative >= replaced.T) { replaced.Terminal = true; replaced.EndTime = relative; replaced.End = start0; replaced.Outcome = "ricochet"; ricochetClosures++; }
+                            if (shot.Ricochet && active.TryGetValue(shot.NativeId, out replaced) && replaced.Shooter == shooter && relative >= replaced.T) { replaced.Terminal = true; replaced.EndTime = relative; replaced.End = origin; replaced.Outcome = "ricochet"; ricochetClosures++; }
                             shots.Add(shot); active[shot.NativeId] = shot; tracerPackets++;
                         }
                     } else if (subtype == 28 && partLen == 16 || subtype == 67 && partLen >= 41) {
@@ -293,11 +293,11 @@ internal static class ReplayCombat {
                         // damage, flag and gun fields.
                         if (!Count(body, ref fragment, next, 128, out total) || fragment + total * 16L + 13L != next) rejectedCombat++;
                         else {
-                            int health = fragment + total * 16;
-                            int damage = I(body, health + 2);
+                            int tail = fragment + total * 16;
+                            int damage = I(body, tail + 2);
                             uint shooter = U(body, part);
-                            if (!vehicles.Contains(shooter) || damage < 0 || damage > 100000 || body[health + 7] > 1) rejectedCombat++;
-                            else { impactPackets++; AddHit(directHits, new Hit { T = relative, Target = witness, Attacker = shooter, Damage = damage, Outcome = damage > 0 ? "damage" : "blocked", Source = "impact", Gun = body[health + 12], Anchor = Anchor(positions, witness, relative) }); }
+                            if (!vehicles.Contains(shooter) || damage < 0 || damage > 100000 || body[tail + 7] > 1) rejectedCombat++;
+                            else { impactPackets++; AddHit(directHits, new Hit { T = relative, Target = witness, Attacker = shooter, Damage = damage, Outcome = damage > 0 ? "damage" : "blocked", Source = "impact", Gun = body[tail + 12], Anchor = Anchor(positions, witness, relative) }); }
                         }
                     } else if (subtype == 7 && partLen == 23) {
                         uint shooter = U(body, part);
@@ -332,8 +332,8 @@ internal static class ReplayCombat {
             List<Hit> exact = MatchingHits(healthIndex, h.Attacker, h.Target, h.T);
             if (exact.Count == 1 && exact[0].Damage == h.Damage) {
                 List<Hit> explosions = MatchingHits(damageIndex, h.Attacker, h.Target, h.T);
-                if (explosions.Count == 2) foreach (Hit p in explosions)
-                    if (p.Source == "explosion" && p.Damage == h.Damage && duplicate.Add(p)) duplicateImpacts++;
+                if (explosions.Count == 2) foreach (Hit explosion in explosions)
+                    if (explosion.Source == "explosion" && explosion.Damage == h.Damage && duplicate.Add(explosion)) duplicateImpacts++;
             }
         }
         if (duplicate.Count > 0) directHits.RemoveAll(delegate (Hit hit) { return duplicate.Contains(hit); });
