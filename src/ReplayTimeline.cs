@@ -159,9 +159,9 @@ internal static class ReplayTimeline
         // 0x00020002.
         for (int i = 0; i < inflated.Length; i++) { a = (a + inflated[i]) % 65521; bsum = (bsum + a) % 65521; }
         // The stored checksum is big-endian, unlike the little-endian header fields.
-        uint avail = ((uint)encrypted[compressed - 4] << 24) | ((uint)encrypted[compressed - 3] << 16) |
+        uint storedChecksum = ((uint)encrypted[compressed - 4] << 24) | ((uint)encrypted[compressed - 3] << 16) |
                      ((uint)encrypted[compressed - 2] << 8) | encrypted[compressed - 1];
-        if (((bsum << 16) | a) != avail) throw Bad("The replay packet checksum failed.");
+        if (((bsum << 16) | a) != storedChecksum) throw Bad("The replay packet checksum failed.");
         return inflated;
     }
 
@@ -296,21 +296,21 @@ internal static class ReplayTimeline
         Dictionary<uint, Track> tracks = new Dictionary<uint, Track>();
         foreach (KeyValuePair<string, object> item in roster)
         {
-            Dictionary<string, object> most;
+            Dictionary<string, object> entry;
             uint tankId;
             // Roster entries with non-numeric or zero keys, or non-object values, are skipped.
-            if (!uint.TryParse(item.Key, out tankId) || (most = D(item.Value)) == null || tankId == 0) continue;
+            if (!uint.TryParse(item.Key, out tankId) || (entry = D(item.Value)) == null || tankId == 0) continue;
             Track track = new Track
             {
                 Id = tankId.ToString(CultureInfo.InvariantCulture),
-                VehicleKey = VehicleKey(G(most, "vehicleType")),
-                PlayerName = S(G(most, "fakeName"), 100),
-                Team = Int(G(most, "team")),
-                MaxHealth = Int(G(most, "maxHealth")) ?? 0
+                VehicleKey = VehicleKey(G(entry, "vehicleType")),
+                PlayerName = S(G(entry, "fakeName"), 100),
+                Team = Int(G(entry, "team")),
+                MaxHealth = Int(G(entry, "maxHealth")) ?? 0
             };
-            if (track.PlayerName.Length == 0) track.PlayerName = S(G(most, "name"), 100);
-            foreach (object itemA in A(G(rosterVehicles, item.Key)))
-                if (owner.Length > 0 && Id(G(D(itemA), "accountDBID")) == owner) track.Own = true;
+            if (track.PlayerName.Length == 0) track.PlayerName = S(G(entry, "name"), 100);
+            foreach (object personalVehicle in A(G(rosterVehicles, item.Key)))
+                if (owner.Length > 0 && Id(G(D(personalVehicle), "accountDBID")) == owner) track.Own = true;
             tracks[tankId] = track;
         }
         if (tracks.Count == 0) throw Bad("The replay contains no supported vehicle roster.");
@@ -395,11 +395,11 @@ internal static class ReplayTimeline
                     }
                     else if (type == 8 && len == 22 && U(packets, p + 4) == 4 && U(packets, p + 8) == 10)
                     {
-                        short newHealth = BitConverter.ToInt16(packets, p + 12), bh = BitConverter.ToInt16(packets, p + 14);
-                        if (bh >= 0 && (track.MaxHealth <= 0 || bh <= track.MaxHealth + 1))
+                        short newHealth = BitConverter.ToInt16(packets, p + 12), oldHealth = BitConverter.ToInt16(packets, p + 14);
+                        if (oldHealth >= 0 && (track.MaxHealth <= 0 || oldHealth <= track.MaxHealth + 1))
                         {
-                            bool destroyed = newHealth <= Math.Max(bh, track.MaxHealth);
-                            if (destroyed)
+                            bool plausible = newHealth <= Math.Max(oldHealth, track.MaxHealth);
+                            if (plausible)
                             {
                                 damageRows++;
                                 // A death event fires only on the change from alive to health at
