@@ -25,7 +25,7 @@ internal static class TimelineStore
     /// </summary>
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer
     {
-        MaxJsonLength = 25 * 1024 * 1024,
+        MaxJsonLength = MaxCharacters,
         RecursionLimit = 64
     };
 
@@ -207,7 +207,7 @@ internal static class TimelineStore
     {
         // A cache file is reused only if it was written for exactly this key, replay hash, map and
         // decoder id. Any mismatch leads to a rebuild.
-        if (Number(Get(data, "schema")) != 1 || !Equals(Get(data, "decoder"), "velbelix-wot-2.4.2-v2") || !Equals(Get(data, "cacheKey"), key) ||
+        if (Number(Get(data, "schema")) != 1 || !Equals(Get(data, "decoder"), ReplayTimeline.DecoderVersion) || !Equals(Get(data, "cacheKey"), key) ||
             !Equals(Get(data, "sourceSha256"), hash) || !Equals(Get(data, "mapKey"), map))
             throw new StoreException("timeline-cache", "The map timeline cache needs to be rebuilt.");
 
@@ -308,7 +308,7 @@ internal static class TimelineStore
         string sourceHash = FileHash(path);
         // The key covers the decoder id, source hash, map, bounds and client version. A change to
         // any of them gives a new file name instead of reusing an older timeline.
-        string key = Hash(Encoding.UTF8.GetBytes(Json.Serialize(new object[] { "velbelix-wot-2.4.2-v2", sourceHash, map, bounds, Get(metadata, "clientVersion") })));
+        string key = Hash(Encoding.UTF8.GetBytes(Json.Serialize(new object[] { ReplayTimeline.DecoderVersion, sourceHash, map, bounds, Get(metadata, "clientVersion") })));
         string directory = DirectoryFor(root);
         string cachePath = Path.Combine(directory, key + ".json");
         Dictionary<string, object> decoded = null;
