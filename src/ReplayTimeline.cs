@@ -160,7 +160,7 @@ internal static class ReplayTimeline
         for (int i = 0; i < inflated.Length; i++) { a = (a + inflated[i]) % 65521; bsum = (bsum + a) % 65521; }
         // The stored checksum is big-endian, unlike the little-endian header fields.
         uint storedChecksum = ((uint)encrypted[compressed - 4] << 24) | ((uint)encrypted[compressed - 3] << 16) |
-                     ((uint)encrypted[compressed - 2] << 8) | encrypted[compressed - 1];
+                              ((uint)encrypted[compressed - 2] << 8) | encrypted[compressed - 1];
         if (((bsum << 16) | a) != storedChecksum) throw Bad("The replay packet checksum failed.");
         return inflated;
     }
